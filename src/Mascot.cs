@@ -183,7 +183,7 @@ namespace SydaTia
                     // Strips the "m.<skin>." prefix, for example "m.deepy.poke-left" becomes
                     // "poke-left"; the skin's ".ico" entry is left out.
                     string st = name.Substring(prefix.Length);
-                    if (st.Length != 0 && !st.EndsWith(".ico", StringComparison.Ordinal)) l.Add(st);
+                    if (st.Length != 0 && !name.EndsWith(".ico", StringComparison.Ordinal)) l.Add(st);
                 }
             }
             catch { }
