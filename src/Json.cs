@@ -2,7 +2,7 @@
  * A JSON value node whose Kind says which field holds the data: B for booleans, S for strings and
  * for number text, A for array items, and O for object members in their original order. The
  * accessors never throw on a kind mismatch and return null or the given default instead, so
- * chained lookups stay short.
+ * chained lookups stay short. Parse reads one JSON text into such a tree.
  */
 using System.Collections.Generic;
 using System.Globalization;
