@@ -79,7 +79,7 @@ namespace SydaTia
         }
 
         /// <summary>按段比较版本号：v4.1 &lt; v4.2 &lt; v4.10；缺的段按 0。</summary>
-        public static int Compare(string a, string b)
+        private static int Compare(string a, string b)
         {
             string[] x = a.TrimStart('v', 'V').Split('.'), y = b.TrimStart('v', 'V').Split('.');
             for (int i = 0; i < Math.Max(x.Length, y.Length); i++)
