@@ -56,17 +56,17 @@ namespace SydaTia
             JNode j = JNode.Parse(text);
             if (j == null || j.Kind != JKind.Obj) { Detail = "检查更新失败：清单不是有效的 JSON"; return null; }
             UpdateInfo info = new UpdateInfo();
-            if (j["version"] != null) info.Version = j["version"].AsStr("");
-            if (j["url"] != null) info.Url = j["url"].AsStr("");
+            info.Version = Field(j, "version").AsStr("");
+            info.Url = Field(j, "url").AsStr("");
             if (info.Version.Length == 0 || info.Url.Length == 0) { Detail = "检查更新失败：清单缺少 version 或 url"; return null; }
             // url may be relative to the manifest's own address.
             try { info.Url = new Uri(new Uri(url), info.Url).ToString(); }
             catch { Detail = "检查更新失败：安装包地址无效 " + info.Url; return null; }
-            if (j["published"] != null) info.Published = j["published"].AsStr("");
-            if (j["size"] != null) info.Size = j["size"].AsLong(0);
-            if (j["notes"] != null) info.Notes = j["notes"].AsStrList();
-            if (j["sha256"] != null) info.Sha256 = j["sha256"].AsStr("");
-            if (j["sig"] != null) info.Sig = j["sig"].AsStr("");
+            info.Published = Field(j, "published").AsStr("");
+            info.Size = Field(j, "size").AsLong(0);
+            info.Notes = Field(j, "notes").AsStrList();
+            info.Sha256 = Field(j, "sha256").AsStr("");
+            info.Sig = Field(j, "sig").AsStr("");
             if (Compare(info.Version, CurrentVersion) > 0)
             {
                 Status = "newer";
@@ -77,6 +77,12 @@ namespace SydaTia
             Detail = "已是最新版本 " + CurrentVersion;
             return null;
         }
+
+        /// <summary>
+        /// A manifest member, or a Null node when it is missing, so the accessors give their
+        /// defaults.
+        /// </summary>
+        private static JNode Field(JNode j, string key) { return j[key] ?? new JNode(); }
 
         /// <summary>按段比较版本号：v4.1 &lt; v4.2 &lt; v4.10；缺的段按 0。</summary>
         private static int Compare(string a, string b)
