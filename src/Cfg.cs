@@ -174,6 +174,7 @@ static class PowerBoost
     /// </summary>
     static readonly System.Diagnostics.Stopwatch Clock = System.Diagnostics.Stopwatch.StartNew();
     public static double FirstAtSec = -1;
+    static readonly object Gate = new object();   // Self 与各 Watch 线程同时计数
     /// <summary>
     /// Returns false and counts a failure when the process cannot be opened or the set call fails;
     /// the handle is closed in every case.
@@ -181,7 +182,7 @@ static class PowerBoost
     public static bool One(int pid)
     {
         IntPtr h = OpenProcess(PROCESS_SET_INFORMATION | PROCESS_QUERY_LIMITED_INFORMATION, false, pid);
-        if (h == IntPtr.Zero) { Failed++; return false; }
+        if (h == IntPtr.Zero) { lock (Gate) Failed++; return false; }
         try
         {
             // ControlMask selects the throttling policy being set, and a zero StateMask turns it
@@ -189,8 +190,11 @@ static class PowerBoost
             PTI s = new PTI(); s.Version = 1; s.ControlMask = 1; s.StateMask = 0;  // 禁 EcoQoS
             bool ok = SetProcessInformation(h, ProcessPowerThrottling, ref s, PTI_SIZE);
             // Only the very first success records FirstAtSec; later successes leave it unchanged.
-            if (ok) { Applied++; if (!FirstDone) { FirstDone = true; FirstAtSec = Clock.Elapsed.TotalSeconds; } }
-            else Failed++;
+            lock (Gate)
+            {
+                if (ok) { Applied++; if (!FirstDone) { FirstDone = true; FirstAtSec = Clock.Elapsed.TotalSeconds; } }
+                else Failed++;
+            }
             return ok;
         }
         finally { CloseHandle(h); }
@@ -658,17 +662,23 @@ static class Procs
     public static System.Diagnostics.Process FindHost()
     {   // 怎么判定"宿主客户端"：有主窗口句柄、所在路径认得，剔除子进程（无窗口）
         // Returns the first path-matched process that has a main window, which passes over
-        // windowless children; disposing the returned Process is left to the caller.
-        foreach (System.Diagnostics.Process p in System.Diagnostics.Process.GetProcessesByName(PrilavelName()))
+        // windowless children; every other Process is disposed, the returned one is left to the
+        // caller.
+        System.Diagnostics.Process[] all = System.Diagnostics.Process.GetProcessesByName(PrilavelName());
+        foreach (System.Diagnostics.Process p in all)
         {
             try
             {
                 string exe = "";
                 try { exe = p.MainModule != null ? p.MainModule.FileName : ""; } catch { exe = ""; }
                 if (exe.Length > 0 && Cfg.PrilavelExe != null && string.Equals(exe, Cfg.PrilavelExe, StringComparison.OrdinalIgnoreCase) && p.MainWindowHandle != IntPtr.Zero)
+                {
+                    foreach (System.Diagnostics.Process o in all) if (o != p) o.Dispose();
                     return p;
+                }
             }
             catch { }
+            p.Dispose();
         }
         return null;
     }

@@ -414,6 +414,7 @@ namespace SydaTia {
             busy=false;
             if(startedAt>DateTime.MinValue){
                 double sec=(DateTime.Now-startedAt).TotalSeconds;
+                startedAt=DateTime.MinValue;   // 之后结束进程或下载更新时别再接着这次启动计时
                 if(!lblTimeV.IsDisposed) try{ BeginInvoke(new Action(delegate{ lblTimeV.Text=sec.ToString("0.0")+"s"; })); }catch{}
             }
             SetState(state, ok?Ui.Green:Ui.Red);

@@ -305,7 +305,7 @@ namespace SydaTia
             {
                 Bitmap bmp = IcoBitmap(skin, px);
                 if (bmp == null) return null;
-                ic = Icon.FromHandle(bmp.GetHicon());
+                using (bmp) ic = Icon.FromHandle(bmp.GetHicon());
                 iconCache[key] = ic;
                 return ic;
             }
