@@ -6,13 +6,7 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Drawing.Drawing2D;
-using System.IO;
-using System.Management;
-using System.Security.Principal;
 using System.Text;
-using System.Windows.Forms;
-using JFile = System.IO.File;
 
 namespace SydaTia
 {
@@ -23,7 +17,7 @@ namespace SydaTia
 
         private static string[] Read()
         {
-            try { return JFile.Exists(File) ? JFile.ReadAllLines(File, Encoding.UTF8) : new string[0]; }
+            try { return System.IO.File.Exists(File) ? System.IO.File.ReadAllLines(File, Encoding.UTF8) : new string[0]; }
             catch { return new string[0]; }
         }
 
@@ -64,7 +58,7 @@ namespace SydaTia
             if (!replaced) lines.Add(key + "=" + val);
             // Written as UTF-8 without a BOM; a failed write is ignored and the file stays as it
             // was.
-            try { JFile.WriteAllLines(File, lines.ToArray(), new UTF8Encoding(false)); } catch { }
+            try { System.IO.File.WriteAllLines(File, lines.ToArray(), new UTF8Encoding(false)); } catch { }
         }
     }
 }

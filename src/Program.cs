@@ -4,11 +4,8 @@
  * error while logging is swallowed so Main always returns quietly.
  */
 using System;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Windows.Forms;
-using System.Management;
 
 namespace SydaTia {
     internal static class Program {
