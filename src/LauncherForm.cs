@@ -144,15 +144,15 @@ namespace SydaTia {
                 if(r!=DialogResult.Yes) e.Cancel=true;
             };
 
-            Log.W("", 3);
-            Log.W("profile 目录：" + Cfg.ProfileDir, 3);
-            Log.W("日志文件：" + Cfg.LogFile, 3);
+            Log.W("", Log.KindDim);
+            Log.W("profile 目录：" + Cfg.ProfileDir, Log.KindDim);
+            Log.W("日志文件：" + Cfg.LogFile, Log.KindDim);
             SelfCheck();
             int uf=Updater.LastFail();
-            if(uf==1) Log.W("上次替换文件失败", 2);
-            else if(uf==2) Log.W("上次更新校验失败", 2);
+            if(uf==1) Log.W("上次替换文件失败", Log.KindBad);
+            else if(uf==2) Log.W("上次更新校验失败", Log.KindBad);
             if(uf!=0) Updater.CleanFail();
-            Log.W("", 3);
+            Log.W("", Log.KindDim);
 
             // 窗口真正出来以后再检查更新，别让弹窗从无到有就把启动器盖住
             Shown+=delegate{ Task.Run(delegate{ RefreshProcs(); }); BeginCheckUpdate(true); };
@@ -213,7 +213,7 @@ namespace SydaTia {
             if(InvokeRequired){ try{BeginInvoke(new Action<string,int>(OnLog),row,kind);}catch{} return; }
             if(!anyLog){ anyLog=true; lblWaiting.Visible=false; }
             Color c=Ui.Ink;
-            if(kind==1) c=Ui.Green; else if(kind==2) c=Ui.Red; else if(kind==3) c=Ui.Sub;
+            if(kind==Log.KindGood) c=Ui.Green; else if(kind==Log.KindBad) c=Ui.Red; else if(kind==Log.KindDim) c=Ui.Sub;
             boxLog.SelectionStart=boxLog.TextLength; boxLog.SelectionLength=0; boxLog.SelectionColor=c;
             boxLog.AppendText(row+Environment.NewLine);
             boxLog.SelectionStart=boxLog.TextLength; boxLog.ScrollToCaret();
@@ -245,35 +245,35 @@ namespace SydaTia {
 
         // ---------- 结束进程 ----------
         private void OnKill(object sender,EventArgs e){
-            if(busy){ Log.W("", 2); return; }
+            if(busy){ Log.W("", Log.KindBad); return; }
             var r=MessageBox.Show(this,"确定结束全部 PRILAVEL 进程？"+Environment.NewLine+Environment.NewLine+"宿主与所有 renderer / gpu / utility 进程都会被结束，未保存的会话内容会丢失。","结束进程",MessageBoxButtons.YesNo,MessageBoxIcon.Warning,MessageBoxDefaultButton.Button2);
             if(r!=DialogResult.Yes) return;
 
             busy=true; btnStart.Enabled=false; btnKill.Enabled=false;
             SetState("结束中", Ui.Red);
-            Log.W("", 2);
+            Log.W("", Log.KindBad);
             Task.Run(delegate{
                 try{
                     if(Cfg.PrilavelExe==null) Cfg.PrilavelExe=Procs.ResolvePrilavel();
                     int n=(Cfg.PrilavelExe!=null)?Procs.CountPrilavel():0;
                     Log.W("当前 PRILAVEL 进程数：" + n);
-                    if(n==0) Log.W("", 3);
+                    if(n==0) Log.W("", Log.KindDim);
                     Procs.KillPrilavel();
                     Thread.Sleep(600);
                     int left=(Cfg.PrilavelExe!=null)?Procs.CountPrilavel():0;
-                    Log.W("结束完成，剩余 PRILAVEL 进程：" + left, left==0?1:2);
-                    Log.W("", 3);
+                    Log.W("结束完成，剩余 PRILAVEL 进程：" + left, left==0?Log.KindGood:Log.KindBad);
+                    Log.W("", Log.KindDim);
                     int gp=Procs.FindGuardPid(Process.GetCurrentProcess().Id);   // 别把自己当成看门狗
                     if(gp>0){
                         Log.W("结束看门狗 pid=" + gp);
                         Procs.KillGuard();
-                        Log.W("", 1);
-                    } else Log.W("", 3);
+                        Log.W("", Log.KindGood);
+                    } else Log.W("", Log.KindDim);
                     SetState("待机", null);
                     startedAt=DateTime.MinValue;
                     if(!lblTimeV.IsDisposed) try{ BeginInvoke(new Action(delegate{ lblTimeV.Text="—"; })); }catch{}
                 }catch(Exception ex){
-                    Log.W("结束进程出错：" + ex.Message, 2);
+                    Log.W("结束进程出错：" + ex.Message, Log.KindBad);
                 } finally {
                     busy=false;
                     if(!btnStart.IsDisposed) try{ BeginInvoke(new Action(delegate{ btnStart.Enabled=true; btnKill.Enabled=true; RefreshProcs(); })); }catch{}
@@ -294,7 +294,7 @@ namespace SydaTia {
             checking=true;
             if(!btnCheck.IsDisposed) btnCheck.Enabled=false;
             SetUpd("检查中…", Ui.Sub);
-            if(!silent) Log.W("", 3);
+            if(!silent) Log.W("", Log.KindDim);
             Task.Run(delegate{
                 string r=null; UpdateInfo info=null; string detail=""; string em=null;
                 try{ info=Updater.Check(); r=Updater.Status; detail=Updater.Detail ?? ""; }
@@ -304,19 +304,19 @@ namespace SydaTia {
                 }
                 if(r=="newer" && info!=null){
                     SetUpd("发现 "+info.Version, Ui.Blue);
-                    Log.W(detail, 1);
-                    foreach(var n in info.Notes) Log.W("  · " + n, 3);
+                    Log.W(detail, Log.KindGood);
+                    foreach(var n in info.Notes) Log.W("  · " + n, Log.KindDim);
                     UiPost(new Action(delegate{ AskUpdate(info); }));
                     return;
                 }
                 if(em!=null){
                     SetUpd("检查失败", Ui.Red);
-                    Log.W("检查更新出错：" + em, 2);
+                    Log.W("检查更新出错：" + em, Log.KindBad);
                     return;
                 }
                 bool same=(r=="same");
                 SetUpd(same?"已是最新":"检查失败", same?Ui.Sub:Ui.Red);
-                Log.W(detail, same?3:2);
+                Log.W(detail, same?Log.KindDim:Log.KindBad);
                 if(!silent) UiPost(new Action(delegate{
                     MessageBox.Show(this, detail, "检查更新", MessageBoxButtons.OK, same?MessageBoxIcon.Information:MessageBoxIcon.Warning);
                 }));
@@ -339,7 +339,7 @@ namespace SydaTia {
             sb.Append("下载后会先验签与校验哈希，再覆盖当前程序并自动重启。");
             var r=MessageBox.Show(this, sb.ToString(), "DSH启动器 更新", MessageBoxButtons.YesNo, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
             if(r!=DialogResult.Yes){
-                Log.W("已跳过 " + info.Version, 3);
+                Log.W("已跳过 " + info.Version, Log.KindDim);
                 SetUpd("有新版本 " + info.Version, Ui.Blue);
                 return;
             }
@@ -347,11 +347,11 @@ namespace SydaTia {
         }
 
         private void BeginDownload(UpdateInfo info){
-            if(busy){ Log.W("", 2); return; }
+            if(busy){ Log.W("", Log.KindBad); return; }
             busy=true;
             if(!btnStart.IsDisposed){ btnStart.Enabled=false; btnKill.Enabled=false; btnCheck.Enabled=false; }
             SetUpd("下载中 0%", Ui.Blue);
-            Log.W("开始下载 " + info.Version + "（" + Updater.SizeText(info.Size) + "）", 3);
+            Log.W("开始下载 " + info.Version + "（" + Updater.SizeText(info.Size) + "）", Log.KindDim);
             Task.Run(delegate{
                 string file=null; string err=null;
                 try{
@@ -365,7 +365,7 @@ namespace SydaTia {
                 }catch(Exception ex){ err=ex.Message; }
                 if(file==null){
                     SetUpd("下载失败", Ui.Red);
-                    Log.W("下载失败：" + err, 2);
+                    Log.W("下载失败：" + err, Log.KindBad);
                     busy=false;
                     UiPost(new Action(delegate{
                         btnStart.Enabled=true; btnKill.Enabled=true; btnCheck.Enabled=true;
@@ -373,13 +373,13 @@ namespace SydaTia {
                     }));
                     return;
                 }
-                Log.W("", 1);
+                Log.W("", Log.KindGood);
                 SetUpd("待重启安装", Ui.Blue);
                 string got=file;
                 UiPost(new Action(delegate{
                     var r=MessageBox.Show(this, "已下载 " + info.Version + " 并校验通过。"+Environment.NewLine+Environment.NewLine+"现在关闭启动器、替换程序并重新打开？", "更新就绪", MessageBoxButtons.OKCancel, MessageBoxIcon.Question);
                     if(r!=DialogResult.OK){
-                        Log.W("已取消安装，安装包留在 " + got, 3);
+                        Log.W("已取消安装，安装包留在 " + got, Log.KindDim);
                         SetUpd("已下载，未安装", Ui.Sub);
                         busy=false;
                         btnStart.Enabled=true; btnKill.Enabled=true; btnCheck.Enabled=true;
@@ -387,12 +387,12 @@ namespace SydaTia {
                     }
                     try{
                         Ini.Set("mascot", skinNow);                   // 换版本前先把当前小人皮记下来
-                        Log.W("替换程序并重启：" + Cfg.ExeDir, 3);
+                        Log.W("替换程序并重启：" + Cfg.ExeDir, Log.KindDim);
                         Updater.InstallAndRestart(got);
                         try{ tick.Stop(); } catch {}
                         Environment.Exit(0);
                     }catch(Exception ex){
-                        Log.W("替换失败：" + ex.Message, 2);
+                        Log.W("替换失败：" + ex.Message, Log.KindBad);
                         SetUpd("替换失败", Ui.Red);
                         busy=false;
                         btnStart.Enabled=true; btnKill.Enabled=true; btnCheck.Enabled=true;
@@ -402,7 +402,7 @@ namespace SydaTia {
         }
 
         private void OnStart(object sender,EventArgs e){
-            if(busy){ Log.W("", 2); return; }
+            if(busy){ Log.W("", Log.KindBad); return; }
             busy=true; btnStart.Enabled=false; btnKill.Enabled=false;
             startedAt=DateTime.Now;
             SetState("启动中", Ui.Blue);
@@ -426,86 +426,86 @@ namespace SydaTia {
             try{
                 Cfg.CdpPort=9439;
 
-                Log.W("", 3);
+                Log.W("", Log.KindDim);
                 string prilavel=Procs.ResolvePrilavel();
                 if(prilavel==null){
-                    Log.W("", 2);
-                    Log.W("", 2);
-                    foreach(var p in Procs.TriedPaths) Log.W("  " + p, 2);
-                    Log.W("", 2);
+                    Log.W("", Log.KindBad);
+                    Log.W("", Log.KindBad);
+                    foreach(var p in Procs.TriedPaths) Log.W("  " + p, Log.KindBad);
+                    Log.W("", Log.KindBad);
                     Finish(false,"未装 PRILAVEL");
                     return;
                 }
                 Cfg.PrilavelExe=prilavel;
-                Log.W("已定位：" + prilavel, 1);
+                Log.W("已定位：" + prilavel, Log.KindGood);
 
                 // ① 已在跑就抢窗口
-                Log.W("", 3);
+                Log.W("", Log.KindDim);
                 Process hpre=Procs.FindHost();
                 int cnt=Procs.CountPrilavel();
                 if(cnt>0){
-                    Log.W("PRILAVEL 已在运行，进程数 " + cnt, 0);
+                    Log.W("PRILAVEL 已在运行，进程数 " + cnt, Log.KindNormal);
                     if(hpre!=null){
                         IntPtr pw=hpre.MainWindowHandle;
                         bool pzoomed=Native.IsZoomed(pw);
                         if(!pzoomed) Native.ShowWindowAsync(pw, 3);
                         if(Native.IsIconic(pw)) Native.ShowWindow(pw,9);
                         Native.SetForegroundWindow(pw);
-                        Log.W("", 1);
+                        Log.W("", Log.KindGood);
                         Finish(true,"已在运行");
                     } else {
-                        Log.W("", 2);
+                        Log.W("", Log.KindBad);
                         Finish(false,"无窗口");
                     }
                     return;
                 }
 
                 // ② profile + CDP 端口
-                Log.W("", 3);
-                Log.W("", 3);
+                Log.W("", Log.KindDim);
+                Log.W("", Log.KindDim);
                 string profile=Cfg.ProfileDir;
-                Log.W("profile（exe 同目录）：" + profile, 3);
+                Log.W("profile（exe 同目录）：" + profile, Log.KindDim);
                 int port=Cfg.CdpPort;
                 if(!Ports.IsFree(port)){
-                    int np=Ports.Pick(port+1, 9500);
-                    Log.W("端口 " + port + " 被占用，改用 " + np, 2);
-                    Log.W("", 3);
+                    int np=Ports.Pick(port+1, Cfg.CdpPortMax);
+                    Log.W("端口 " + port + " 被占用，改用 " + np, Log.KindBad);
+                    Log.W("", Log.KindDim);
                     port=np;
-                } else Log.W("调试端口 " + port + " 空闲", 3);
+                } else Log.W("调试端口 " + port + " 空闲", Log.KindDim);
                 Cfg.CdpPort=port;
 
                 // ③ 清掉本次进程的旧 DevToolsActivePort，读新文件用
                 try{ string dap=Path.Combine(profile,"DevToolsActivePort"); if(File.Exists(dap)) File.Delete(dap); }catch{}
 
                 // ④ 拉起
-                Log.W("", 3);
+                Log.W("", Log.KindDim);
                 var psi=new ProcessStartInfo(prilavel);
                 psi.Arguments="--user-data-dir=\"" + profile + "\" --remote-debugging-port=" + Cfg.CdpPort + " --no-proxy-server";
                 psi.UseShellExecute=false;
                 psi.WorkingDirectory=Cfg.ExeDir;
                 try{ psi.EnvironmentVariables.Remove("ELECTRON_RUN_AS_NODE"); }catch{}
                 try{ psi.EnvironmentVariables.Remove("ELECTRON_NO_ATTACH_CONSOLE"); }catch{}
-                Log.W("参数：" + psi.Arguments, 3);
+                Log.W("参数：" + psi.Arguments, Log.KindDim);
                 Process dproc;
                 try{ dproc=Process.Start(psi); }catch(Exception ex){
-                    Log.W("拉起失败：" + ex.Message, 2);
+                    Log.W("拉起失败：" + ex.Message, Log.KindBad);
                     Finish(false,"拉起失败"); return;
                 }
                 if(dproc==null){
-                    Log.W("", 2);
+                    Log.W("", Log.KindBad);
                     Finish(false,"拉起失败"); return;
                 }
                 spawnedHost=dproc;
-                Log.W("已拉起，pid=" + dproc.Id, 1);
-                Log.W("", 3);
+                Log.W("已拉起，pid=" + dproc.Id, Log.KindGood);
+                Log.W("", Log.KindDim);
 
                 // ⑤ 打鸡血（必须紧跟 Start，不能等后面那一串步骤做完）
                 StartBoost(dproc.Id);
-                Log.W("", 3);
+                Log.W("", Log.KindDim);
 
                 // ⑥ 内存看门狗
                 StartGuard();
-                Log.W("", 3);
+                Log.W("", Log.KindDim);
 
                 // ⑦ 等待主窗口出现（最多 150 s）。Electron 启动慢属于正常现象，
                 //    超时只警告继续等界面，绝不杀进程 —— 杀了下一次一样更慢，还可能踩中半启动的 profile。
@@ -513,16 +513,16 @@ namespace SydaTia {
                 try{
                     if(dproc.HasExited){
                         int code=-1; try{ code=dproc.ExitCode; }catch{}
-                        Log.W("PRILAVEL 在 3 秒内退出了，退出码 " + code, 2);
+                        Log.W("PRILAVEL 在 3 秒内退出了，退出码 " + code, Log.KindBad);
                         if(code==9){
-                            Log.W("", 2);
+                            Log.W("", Log.KindBad);
                         }
                         Finish(false,"秒退 "+code);
                         return;
                     }
                 }catch{}
-                int wait=150;
-                Log.W("第 7 步：等待 PRILAVEL 窗口出现（最多 " + wait + " 秒）", 3);
+                int wait=Cfg.HostWaitSec;
+                Log.W("第 7 步：等待 PRILAVEL 窗口出现（最多 " + wait + " 秒）", Log.KindDim);
                 Process h=null;
                 int waited=0;
                 for(; waited<wait*1000; waited+=150){
@@ -531,23 +531,23 @@ namespace SydaTia {
                     Thread.Sleep(150);
                 }
                 if(h==null){
-                    Log.W("等了 " + wait + " 秒仍没拿到窗口句柄，继续等界面（不杀进程）", 2);
+                    Log.W("等了 " + wait + " 秒仍没拿到窗口句柄，继续等界面（不杀进程）", Log.KindBad);
                 } else {
-                    Log.W("窗口已出现，耗时 " + (waited/1000.0).ToString("0.0") + "s", 1);
+                    Log.W("窗口已出现，耗时 " + (waited/1000.0).ToString("0.0") + "s", Log.KindGood);
                     IntPtr hw=h.MainWindowHandle;
                     bool wasZoomed=Native.IsZoomed(hw);
                     Native.ShowWindowAsync(hw, 3);
-                    Log.W(wasZoomed ? "窗口已是最大化，跳过" : "PRILAVEL 主窗口已最大化", 1);
+                    Log.W(wasZoomed ? "窗口已是最大化，跳过" : "PRILAVEL 主窗口已最大化", Log.KindGood);
                 }
 
                 // ⑧ 界面就绪判据：DOM 页面已加载 + 消息根与输入框已挂载 + 节点数连续两轮不再增长。
                 //    系统级"程序已启动"东西很早就出来了，但界面要等后面的事件管线挂载才算真的可用。
-                Log.W("第 8 步：等待界面画完（最多 " + 90 + " 秒）", 3);
-                Log.W("", 3);
+                Log.W("第 8 步：等待界面画完（最多 " + Cfg.RenderWaitSec + " 秒）", Log.KindDim);
+                Log.W("", Log.KindDim);
                 int waited2=0, refusedCount=0;
                 bool refusedNoted=false;
                 CdpState lastReady=null;
-                while(waited2 < 90 * 1000){
+                while(waited2 < Cfg.RenderWaitSec * 1000){
                     CdpState q=Cdp.Probe(Cfg.CdpPort);
                     if(!q.Ok && q.Error=="debug port refused"){
                         refusedCount++;
@@ -555,13 +555,13 @@ namespace SydaTia {
                             refusedNoted=true;
                             int nowPort=Ports.ReadActivePort(profile);
                             if(nowPort>0 && nowPort!=Cfg.CdpPort){
-                                Log.W("CDP 拒绝连接，DevToolsActivePort 显示实际端口 " + nowPort + "，切换过去", 2);
+                                Log.W("CDP 拒绝连接，DevToolsActivePort 显示实际端口 " + nowPort + "，切换过去", Log.KindBad);
                                 Cfg.CdpPort=nowPort;
                                 refusedCount=0;
                                 continue;
                             } else {
-                                Log.W("CDP 拒绝连接：PRILAVEL 进程在，但调试端口 " + Cfg.CdpPort + " 没在服务", 2);
-                                Log.W("", 2);
+                                Log.W("CDP 拒绝连接：PRILAVEL 进程在，但调试端口 " + Cfg.CdpPort + " 没在服务", Log.KindBad);
+                                Log.W("", Log.KindBad);
                             }
                         }
                     }
@@ -570,18 +570,18 @@ namespace SydaTia {
                         CdpState prev=q, cur=q;
                         bool stable=false;
                         int quiet=0;
-                        for(int k=0; k<20 && waited2 < 90 * 1000; k++){
-                            Thread.Sleep(400);
-                            waited2+=400;
+                        for(int k=0; k<20 && waited2 < Cfg.RenderWaitSec * 1000; k++){
+                            Thread.Sleep(Cfg.StableGapMs);
+                            waited2+=Cfg.StableGapMs;
                             cur=Cdp.Probe(Cfg.CdpPort);
-                            if(!cur.Painted){ Log.W("界面回退（节点 " + prev.Nodes + " → " + cur.Nodes + "），重新等", 3); quiet=0; prev=cur; continue; }
+                            if(!cur.Painted){ Log.W("界面回退（节点 " + prev.Nodes + " → " + cur.Nodes + "），重新等", Log.KindDim); quiet=0; prev=cur; continue; }
                             if(cur.Nodes <= prev.Nodes){
                                 quiet++;
-                                Log.W("第 " + quiet + "/2 轮不再增长：节点=" + prev.Nodes + " → " + cur.Nodes, 3);
+                                Log.W("第 " + quiet + "/2 轮不再增长：节点=" + prev.Nodes + " → " + cur.Nodes, Log.KindDim);
                                 if(quiet>=2){ stable=true; break; }
                             } else {
                                 quiet=0;
-                                Log.W("界面还在变化：节点 " + prev.Nodes + " → " + cur.Nodes + "，继续等", 3);
+                                Log.W("界面还在变化：节点 " + prev.Nodes + " → " + cur.Nodes + "，继续等", Log.KindDim);
                             }
                             prev=cur;
                         }
@@ -594,65 +594,65 @@ namespace SydaTia {
                           + " 输入框=" + (q.Ok? (q.Editable+q.TextAreas).ToString():"-")
                           + " 高度="   + (q.Ok? q.Height.ToString():"-")
                           + ((q.Ok || q.Error.Length==0)? "" : " [" + q.Error + "]"),
-                          q.Ok? 3 : 2);
+                          q.Ok? Log.KindDim : Log.KindBad);
                     Thread.Sleep(3000);
                     waited2+=3000;
                 }
 
                 if(lastReady==null){
-                    if(refusedCount*3>=90){
-                        Log.W("CDP 全程拒绝连接（端口 " + Cfg.CdpPort + "），无法判定界面是否画完", 2);
-                        Log.W("", 2);
+                    if(refusedCount*3>=Cfg.RenderWaitSec){
+                        Log.W("CDP 全程拒绝连接（端口 " + Cfg.CdpPort + "），无法判定界面是否画完", Log.KindBad);
+                        Log.W("", Log.KindBad);
                     }
                     else
-                        Log.W("界面在 " + 90 + " 秒内没画完，只警告不杀进程", 2);
+                        Log.W("界面在 " + Cfg.RenderWaitSec + " 秒内没画完，只警告不杀进程", Log.KindBad);
                     Finish(false,"渲染超时");
                     return;
                 }
                 Log.W("PRILAVEL 界面就绪：" + (waited2/1000.0).ToString("0.0") + "s，DOM 节点=" + lastReady.Nodes
-                      + " 输入框已挂载 高度=" + lastReady.Height + "，标题「" + lastReady.Title + "」", 1);
+                      + " 输入框已挂载 高度=" + lastReady.Height + "，标题「" + lastReady.Title + "」", Log.KindGood);
 
                 // ⑨ 电源节流结果写进日志
                 {
                     double upSec = startedAt > DateTime.MinValue ? (DateTime.Now - startedAt).TotalSeconds : 0;
                     if(PowerBoost.FirstAtSec>=0)
-                        Log.W("电源节流：首批落针 " + PowerBoost.FirstAtSec.ToString("0.00") + "s，累计写入 " + PowerBoost.Applied + " 次，失败 " + PowerBoost.Failed + " 次（多为进程已退出，不影响启动）", 3);
+                        Log.W("电源节流：首批落针 " + PowerBoost.FirstAtSec.ToString("0.00") + "s，累计写入 " + PowerBoost.Applied + " 次，失败 " + PowerBoost.Failed + " 次（多为进程已退出，不影响启动）", Log.KindDim);
                     else
-                        Log.W("电源节流：一次都没写进去（失败 " + PowerBoost.Failed + " 次），本轮按原速跑", 3);
-                    Log.W("=== 完成 · 全程 " + upSec.ToString("0.0") + "s ===", 1);
+                        Log.W("电源节流：一次都没写进去（失败 " + PowerBoost.Failed + " 次），本轮按原速跑", Log.KindDim);
+                    Log.W("=== 完成 · 全程 " + upSec.ToString("0.0") + "s ===", Log.KindGood);
                     Finish(true,"就绪");
                 }
             }catch(Exception ex){
-                Log.W("启动过程出错：" + ex.GetType().Name + " " + ex.Message, 2);
+                Log.W("启动过程出错：" + ex.GetType().Name + " " + ex.Message, Log.KindBad);
                 Finish(false,"出错");
             }
         }
 
         // 启动器自己的自检 — 不拉起任何东西
         private void SelfCheck(){
-            Log.W("", 3);
+            Log.W("", Log.KindDim);
             string prilavel=Procs.ResolvePrilavel();
-            if(prilavel!=null) Log.W("  DeepSeek Harness：" + prilavel, 1);
+            if(prilavel!=null) Log.W("  DeepSeek Harness：" + prilavel, Log.KindGood);
             else {
-                Log.W("", 2);
-                foreach(var p in Procs.TriedPaths) Log.W("    找过：" + p, 2);
+                Log.W("", Log.KindBad);
+                foreach(var p in Procs.TriedPaths) Log.W("    找过：" + p, Log.KindBad);
             }
             // 统计 profile 里到底有几个文件 —— 这决定登录态会不会带走
             int nfiles=0;
             try { if(Directory.Exists(Cfg.ProfileDir)) nfiles=Directory.GetFiles(Cfg.ProfileDir,"*",SearchOption.AllDirectories).Length; } catch {}
             if(nfiles==0){
-                Log.W("", 0);
+                Log.W("", Log.KindNormal);
             } else {
                 bool missing=false;   // 没有 Local State 时，Chromium 会把 profile 当新装机处理
                 try { missing=!File.Exists(Path.Combine(Cfg.ProfileDir,"Local State")); } catch {}
                 string warn = missing ? "，但缺 Local State —— 像是从别的机器拷来的，PRILAVEL 可能重置登录态" : "";
-                Log.W("  profile：" + nfiles + " 个文件，沿用现有登录态" + warn, missing?2:0);
+                Log.W("  profile：" + nfiles + " 个文件，沿用现有登录态" + warn, missing?Log.KindBad:Log.KindNormal);
             }
             string node=Procs.ResolveNode();
-            if(node!=null) Log.W("  node.exe：" + node, 1);
-            else Log.W("", 0);
-            if(!File.Exists(Cfg.GuardFile)) Log.W("", 0);
-            Log.W("", 3);
+            if(node!=null) Log.W("  node.exe：" + node, Log.KindGood);
+            else Log.W("", Log.KindNormal);
+            if(!File.Exists(Cfg.GuardFile)) Log.W("", Log.KindNormal);
+            Log.W("", Log.KindDim);
         }
 
         // ---------- 内存看门狗 ----------
@@ -661,13 +661,13 @@ namespace SydaTia {
                 if(!File.Exists(Cfg.GuardFile))
                     Cfg.EnsureGuardFile();
                 if(!File.Exists(Cfg.GuardFile)){
-                    Log.W("看门狗未找到：" + Cfg.GuardFile, 3);
-                    Log.W("mem-guard skipped: " + Cfg.GuardFile + " not found", 3);
+                    Log.W("看门狗未找到：" + Cfg.GuardFile, Log.KindDim);
+                    Log.W("mem-guard skipped: " + Cfg.GuardFile + " not found", Log.KindDim);
                     return;
                 }
                 string node=Procs.ResolveNode();
                 if(node==null){
-                    Log.W("", 3);
+                    Log.W("", Log.KindDim);
                     return;
                 }
                 Cfg.NodeExe=node;
@@ -678,10 +678,10 @@ namespace SydaTia {
                 psi.WorkingDirectory=Cfg.ExeDir;
                 Process p=Process.Start(psi);
                 guardProc=p;
-                if(p != null) Log.W("看门狗已拉起 pid=" + p.Id + "（interval=90s minGrowth=30MB forceEvery=3min）", 1);
-                else Log.W("", 3);
+                if(p != null) Log.W("看门狗已拉起 pid=" + p.Id + "（interval=90s minGrowth=30MB forceEvery=3min）", Log.KindGood);
+                else Log.W("", Log.KindDim);
             }catch(Exception ex){
-                Log.W("看门狗未启动：" + ex.Message, 3);
+                Log.W("看门狗未启动：" + ex.Message, Log.KindDim);
             }
         }
 
@@ -691,10 +691,10 @@ namespace SydaTia {
                 var f=PowerBoost.Tree(rootPid);
                 int n=0;
                 foreach(int p in f) if(PowerBoost.One(p)) n++;
-                Log.W("打针：首批 " + f.Count + " 个进程，写入 " + n + " 个，落针 " + (PowerBoost.FirstAtSec>=0 ? PowerBoost.FirstAtSec.ToString("0.00")+"s" : "-"), n>0 ? 1 : 3);
-                PowerBoost.Watch(rootPid, delegate{ return !busy; }, delegate(string s){ Log.W(s, 3); });
+                Log.W("打针：首批 " + f.Count + " 个进程，写入 " + n + " 个，落针 " + (PowerBoost.FirstAtSec>=0 ? PowerBoost.FirstAtSec.ToString("0.00")+"s" : "-"), n>0 ?Log.KindGood:Log.KindDim);
+                PowerBoost.Watch(rootPid, delegate{ return !busy; }, delegate(string s){ Log.W(s, Log.KindDim); });
             } catch(Exception ex) {
-                Log.W("打针跳过：" + ex.Message, 3);
+                Log.W("打针跳过：" + ex.Message, Log.KindDim);
             }
         }
     }

@@ -400,7 +400,7 @@ namespace SydaTia
             int dx = p.X - grabAt.X, dy = p.Y - grabAt.Y;
             // Under 4 px of screen movement in both axes, the press still counts as a click; once
             // past the threshold the drag stays active even if the cursor returns.
-            if (!moved && Math.Abs(dx) < 4 && Math.Abs(dy) < 4) return;  // 点击阈值，别把单击当拖动
+            if (!moved && Math.Abs(dx) < DragSlack && Math.Abs(dy) < DragSlack) return;  // 点击阈值，别把单击当拖动
             moved = true;
             Point np = new Point(grabFrom.X + dx, grabFrom.Y + dy);
             // 夹在父级客户区内，四周留 2px
