@@ -23,7 +23,7 @@ namespace SydaTia {
 static class Cfg
 {
     public const string Ver = "v4.1";
-        public const int CdpPortMax = 9500;
+    public const int CdpPortMax = 9500;
     // 宿主等待与热窗口
     public const int HostWaitSec = 150;
     public const int StableGapMs = 400;
@@ -144,13 +144,13 @@ static class PowerBoost
     const int ProcessPowerThrottling = 4;   // ProcessInformationClass
 
     [StructLayout(LayoutKind.Sequential)]
-    struct PTI { public uint Version; public uint ControlMask; public uint StateMask; }
-    const int PTI_SIZE = 12;   // sizeof(PROCESS_POWER_THROTTLING_STATE) 永远 12 字节
+    struct PROCESS_POWER_THROTTLING_STATE { public uint Version; public uint ControlMask; public uint StateMask; }
+    const int THROTTLING_STATE_SIZE = 12;   // sizeof(PROCESS_POWER_THROTTLING_STATE) 永远 12 字节
 
     [DllImport("kernel32.dll", SetLastError = true)]
     static extern IntPtr OpenProcess(uint access, bool inherit, int pid);
     [DllImport("kernel32.dll", SetLastError = true)]
-    static extern bool SetProcessInformation(IntPtr h, int cls, ref PTI info, int len);
+    static extern bool SetProcessInformation(IntPtr h, int cls, ref PROCESS_POWER_THROTTLING_STATE info, int len);
     [DllImport("kernel32.dll")]
     static extern bool CloseHandle(IntPtr h);
     [DllImport("kernel32.dll", SetLastError = true)]
@@ -187,8 +187,8 @@ static class PowerBoost
         {
             // ControlMask selects the throttling policy being set, and a zero StateMask turns it
             // off, so the process is explicitly exempted rather than left to the system default.
-            PTI s = new PTI(); s.Version = 1; s.ControlMask = 1; s.StateMask = 0;  // 禁 EcoQoS
-            bool ok = SetProcessInformation(h, ProcessPowerThrottling, ref s, PTI_SIZE);
+            PROCESS_POWER_THROTTLING_STATE s = new PROCESS_POWER_THROTTLING_STATE(); s.Version = 1; s.ControlMask = 1; s.StateMask = 0;  // 禁 EcoQoS
+            bool ok = SetProcessInformation(h, ProcessPowerThrottling, ref s, THROTTLING_STATE_SIZE);
             // Only the very first success records FirstAtSec; later successes leave it unchanged.
             lock (Gate)
             {
@@ -473,26 +473,26 @@ static class Cdp
         if (j.StartsWith("ERR:", StringComparison.Ordinal)) return "";
         cdpAlive = true;
         // 逐目标配对（json 结构：[{url,...,webSocketDebuggerUrl,...}, ...]）
-        int cond = 0;
+        int from = 0;
         while (true)
         {
             // url and the socket address are both read from the same offset, which relies on url
             // coming before webSocketDebuggerUrl within each target; the loop ends when no further
             // url key exists.
-            string u = After(j, "url", cond);
+            string u = After(j, "url", from);
             if (u == null) break;
-            string ws = After(j, "webSocketDebuggerUrl", cond);
+            string ws = After(j, "webSocketDebuggerUrl", from);
             // Only targets whose url begins with prilavel-app: qualify; any other target is passed over
             // by moving past its webSocketDebuggerUrl.
             if (ws != null && u.StartsWith("prilavel-app:", StringComparison.Ordinal)) return ws;
-            int skip = SkipTo(j, cond);
-            if (skip < 0) break; cond = skip;
+            int skip = SkipTo(j, from);
+            if (skip < 0) break; from = skip;
         }
         return "";
     }
 
     /// <summary>把字符串转成合法 JS 字符串字面量（自包含，省一层 JSON 转义嵌套）。</summary>
-    static string JQ(string s)
+    static string JsLiteral(string s)
     {
         // Only quote, backslash, newline, carriage return and tab are escaped; the result goes
         // straight into the JSON request, which works because these escapes mean the same in JSON
@@ -532,7 +532,7 @@ static class Cdp
             "})()";
         // This is the only request on the socket, so the first message received is taken as its
         // reply; returnByValue makes the joined string come back inline as the result value.
-        string msg = "{\"id\":1,\"method\":\"Runtime.evaluate\",\"params\":{\"expression\":" + JQ(expr) + ",\"returnByValue\":true}}";
+        string msg = "{\"id\":1,\"method\":\"Runtime.evaluate\",\"params\":{\"expression\":" + JsLiteral(expr) + ",\"returnByValue\":true}}";
         try
         {
             using (System.Net.WebSockets.ClientWebSocket cws = new System.Net.WebSockets.ClientWebSocket())
@@ -687,7 +687,7 @@ static class Procs
     /// Holds only the install locations checked by the last ResolvePrilavel call, in order; a match
     /// among running processes leaves it empty.
     /// </summary>
-    public static System.Collections.Generic.List<string> TriedPaths = new System.Collections.Generic.List<string>();
+    public static List<string> TriedPaths = new List<string>();
     public static string ResolvePrilavel()
     {
         TriedPaths.Clear();

@@ -66,7 +66,7 @@ namespace SydaTia {
             var pnlLog=new Panel();
             pnlLog.Location=new Point(P(19),P(128)); pnlLog.Size=new Size(P(821),P(300));
             pnlLog.BackColor=Ui.LogBg;
-            pnlLog.Paint+=delegate(object o,PaintEventArgs e){ using(var br=new Pen(Ui.Hair)) e.Graphics.DrawRectangle(br,0,0,pnlLog.Width-1,pnlLog.Height-1); };
+            pnlLog.Paint+=delegate(object o,PaintEventArgs e){ using(var pen=new Pen(Ui.Hair)) e.Graphics.DrawRectangle(pen,0,0,pnlLog.Width-1,pnlLog.Height-1); };
 
             boxLog=new RichTextBox();
             boxLog.Dock=DockStyle.Fill; boxLog.BorderStyle=BorderStyle.None; boxLog.ReadOnly=true;

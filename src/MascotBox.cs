@@ -22,7 +22,7 @@ namespace SydaTia
         /// <summary>
         /// Scale from logical to device pixels; a non-positive value becomes 1.
         /// </summary>
-        private readonly float dpi;
+        private readonly float scale;
         private readonly Random rnd = new Random();
         private readonly Timer anim;
         private string skin = "deepy";
@@ -84,7 +84,7 @@ namespace SydaTia
         /// <summary>原图精灵画到的控件区；绘制、命中、区域都认它。</summary>
         private Rectangle SpriteRect()
         {
-            // Worked case at dpi 1 with a 148 px control: pad 4 gives an inner 140, deepy's MaxDim
+            // Worked case at scale 1 with a 148 px control: pad 4 gives an inner 140, deepy's MaxDim
             // 103 gives s ≈ 1.359, and idle's 70×48 box becomes 95×65 at x = 26, y = 79, centred
             // horizontally and resting on the bottom pad. The scale is per skin, not per state, so
             // the mascot keeps its size across states.
@@ -168,7 +168,7 @@ namespace SydaTia
         /// </summary>
         public MascotBox(float dpiScale, string startSkin)
         {
-            dpi = dpiScale <= 0 ? 1f : dpiScale;
+            scale = dpiScale <= 0 ? 1f : dpiScale;
             // UserPaint with SupportsTransparentBackColor lets the transparent BackColor show the
             // parent behind, and double buffering avoids flicker at 50–80 ms frames.
             base.SetStyle(ControlStyles.UserPaint | ControlStyles.SupportsTransparentBackColor |
@@ -190,7 +190,7 @@ namespace SydaTia
         {
             // Rounds and never returns less than 1; for example, Px(4) at 1.5 is 6 and Px(0.1) is
             // 1.
-            int r = (int)Math.Round(v * dpi);
+            int r = (int)Math.Round(v * scale);
             return r < 1 ? 1 : r;
         }
 
@@ -407,7 +407,7 @@ namespace SydaTia
             Control par = this.Parent;
             if (par != null)
             {
-                // For example, with a 400 px wide parent and a 148 px control at dpi 1, X is held
+                // For example, with a 400 px wide parent and a 148 px control at scale 1, X is held
                 // between 2 and 250. If the parent is smaller than the control, maxX is 0 and the
                 // control sits at 0.
                 int maxX = Math.Max(0, par.ClientSize.Width - this.Width - Px(2)), maxY = Math.Max(0, par.ClientSize.Height - this.Height - Px(2));

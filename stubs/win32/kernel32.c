@@ -12,7 +12,7 @@
 #include <string.h>
 #include <sys/stat.h>
 
-typedef struct { uint32_t Version, ControlMask, StateMask; } PTI;
+typedef struct { uint32_t Version, ControlMask, StateMask; } PROCESS_POWER_THROTTLING_STATE;
 typedef struct {
     uint32_t dwSize, cntUsage, th32ProcessID;
     uintptr_t th32DefaultHeapID;
@@ -40,10 +40,10 @@ void *OpenProcess(uint32_t access, int inherit, int pid)
     return h;
 }
 
-int SetProcessInformation(void *hp, int cls, PTI *info, int len)
+int SetProcessInformation(void *hp, int cls, PROCESS_POWER_THROTTLING_STATE *info, int len)
 {
     Handle *h = hp;
-    return h && h->kind == 1 && cls == 4 && len == (int)sizeof(PTI) && info && info->Version == 1 && alive(h->pid);
+    return h && h->kind == 1 && cls == 4 && len == (int)sizeof(PROCESS_POWER_THROTTLING_STATE) && info && info->Version == 1 && alive(h->pid);
 }
 
 int CloseHandle(void *hp)
