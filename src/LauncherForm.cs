@@ -375,11 +375,10 @@ namespace SydaTia {
                 }
                 Log.W("", Log.KindGood);
                 SetUpd("待重启安装", Ui.Blue);
-                string got=file;
                 UiPost(new Action(delegate{
                     var r=MessageBox.Show(this, "已下载 " + info.Version + " 并校验通过。"+Environment.NewLine+Environment.NewLine+"现在关闭启动器、替换程序并重新打开？", "更新就绪", MessageBoxButtons.OKCancel, MessageBoxIcon.Question);
                     if(r!=DialogResult.OK){
-                        Log.W("已取消安装，安装包留在 " + got, Log.KindDim);
+                        Log.W("已取消安装，安装包留在 " + file, Log.KindDim);
                         SetUpd("已下载，未安装", Ui.Sub);
                         busy=false;
                         btnStart.Enabled=true; btnKill.Enabled=true; btnCheck.Enabled=true;
@@ -388,7 +387,7 @@ namespace SydaTia {
                     try{
                         Ini.Set("mascot", skinNow);                   // 换版本前先把当前小人皮记下来
                         Log.W("替换程序并重启：" + Cfg.ExeDir, Log.KindDim);
-                        Updater.InstallAndRestart(got);
+                        Updater.InstallAndRestart(file);
                         try{ tick.Stop(); } catch {}
                         Environment.Exit(0);
                     }catch(Exception ex){
@@ -447,8 +446,7 @@ namespace SydaTia {
                     Log.W("PRILAVEL 已在运行，进程数 " + cnt, Log.KindNormal);
                     if(hpre!=null){
                         IntPtr pw=hpre.MainWindowHandle;
-                        bool pzoomed=Native.IsZoomed(pw);
-                        if(!pzoomed) Native.ShowWindowAsync(pw, 3);
+                        if(!Native.IsZoomed(pw)) Native.ShowWindowAsync(pw, 3);
                         if(Native.IsIconic(pw)) Native.ShowWindow(pw,9);
                         Native.SetForegroundWindow(pw);
                         Log.W("", Log.KindGood);

@@ -180,7 +180,7 @@ namespace SydaTia
             this.Size = new Size(px, px);
 
             anim = new Timer();
-            anim.Tick += new EventHandler(this.OnTick);
+            anim.Tick += OnTick;
             this.Apply(startSkin, false);
         }
 
@@ -361,8 +361,7 @@ namespace SydaTia
                 // The coordinates are cast to short so negative screen positions on monitors left
                 // of or above the primary survive.
                 int sx = (short)(lp & 0xFFFF), sy = (short)((lp >> 16) & 0xFFFF);
-                bool pt = this.HitSprite(this.PointToClient(new Point(sx, sy)));
-                if (!pt)
+                if (!this.HitSprite(this.PointToClient(new Point(sx, sy))))
                 {
                     // HTTRANSPARENT passes the hit test to the window underneath in the same
                     // thread, so clicks on transparent pixels reach what lies behind.
